@@ -1,0 +1,1 @@
+<%@ Application Inherits="Captura.Api.WebApiApplication" Language="C#" %>
