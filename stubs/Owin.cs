@@ -106,8 +106,11 @@ namespace Microsoft.Owin.Host.SystemWeb
                 Content = new StreamContent(context.Request.InputStream)
             };
             foreach (string name in context.Request.Headers)
-                if (!request.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name)))
-                    request.Content.Headers.TryAddWithoutValidation(name, context.Request.Headers.GetValues(name));
+            {
+                var values = context.Request.Headers.GetValues(name);
+                if (!request.Headers.TryAddWithoutValidation(name, values))
+                    request.Content.Headers.TryAddWithoutValidation(name, values);
+            }
             using (var response = await app.Value.SendAsync(request, CancellationToken.None))
             {
                 context.Response.StatusCode = (int)response.StatusCode;

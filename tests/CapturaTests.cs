@@ -1,7 +1,6 @@
 using Captura.Api;
 using Microsoft.Owin.Builder;
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IdentityModel.Tokens.Jwt;
