@@ -7,24 +7,18 @@ namespace System.Web.Http.Cors
 {
     public class EnableCorsAttribute : ActionFilterAttribute
     {
-        private readonly string[] origins;
+        private readonly string origins;
 
         public EnableCorsAttribute(string origins, string headers, string methods)
         {
-            this.origins = origins.Split(',').Select(o => o.Trim()).ToArray();
+            this.origins = origins;
         }
 
         public override void OnActionExecuted(HttpActionExecutedContext context)
         {
-            var request = context.Request;
-            if (context.Response == null || !context.ActionContext.ControllerContext.Configuration.Properties.ContainsKey(typeof(EnableCorsAttribute))
-                || !request.Headers.TryGetValues("Origin", out var values))
-                return;
-            var origin = values.First();
-            if (origins.Contains("*"))
-                context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
-            else if (origins.Contains(origin))
-                context.Response.Headers.Add("Access-Control-Allow-Origin", origin);
+            if (context.Response != null && context.ActionContext.ControllerContext.Configuration.Properties.ContainsKey(typeof(EnableCorsAttribute))
+                && context.Request.Headers.TryGetValues("Origin", out var values) && (origins == "*" || origins == values.First()))
+                context.Response.Headers.Add("Access-Control-Allow-Origin", origins);
         }
     }
 }

@@ -32,6 +32,8 @@ namespace NITGEN.SDK.NBioBSP
             return Error.NONE;
         }
 
+        public uint SetInitInfo(byte structureType, Type.INIT_INFO_0 initInfo) => Error.NONE;
+
         public uint Capture(out Type.HFIR hFIR)
         {
             hFIR = null;

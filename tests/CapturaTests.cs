@@ -1,4 +1,5 @@
 using Captura.Api;
+using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin.Builder;
 using System;
 using System.Drawing;
@@ -8,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Http;
 using Xunit;
@@ -84,7 +86,7 @@ public class CapturaTests : IDisposable
         Assert.Equal("Nitgen=False;Futronic=False", await Get("CheckDevice"));
     }
 
-    [Fact]
+    [Fact(Timeout = 60000)]
     public async Task Capturar_ReadsTheChosenReader()
     {
         Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(nitgenFinger)), await Get("Capturar/1"));
@@ -93,6 +95,11 @@ public class CapturaTests : IDisposable
 
         File.Delete(nitgenFinger);
         Assert.Null(await Get("Capturar/1"));
+
+        File.WriteAllText(futronicFinger, "no image");
+        Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync(Api + "Capturar/2")).StatusCode);
+        File.Delete(futronicFinger);
+        Assert.Null(await Get("Capturar/2"));
     }
 
     [Fact]
@@ -106,7 +113,7 @@ public class CapturaTests : IDisposable
         Assert.Equal("", await Get("Enroll/1"));
     }
 
-    [Fact]
+    [Fact(Timeout = 60000)]
     public async Task Comparar_GivesATokenOnlyForTheSameFinger()
     {
         var stored = new[] { await Get("Enroll/1"), await Get("Enroll/2") };
@@ -117,13 +124,21 @@ public class CapturaTests : IDisposable
                 .ContinueWith(post => post.Result.Content.ReadAsAsync<string>()).Unwrap()
         };
 
+        var key = new SymmetricSecurityKey(Encoding.ASCII.GetBytes("a key for the tests only"));
         foreach (var leitor in new[] { 1, 2 })
             foreach (var token in await Task.WhenAll(compare(leitor)))
-                Assert.Equal("7", new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.Single(c => c.Type == "idFunc").Value);
+            {
+                var claims = new JwtSecurityTokenHandler().ValidateToken(token, new TokenValidationParameters { IssuerSigningKey = key, ValidateIssuer = false, ValidateAudience = false }, out _);
+                Assert.Equal("7", claims.FindFirst("idFunc").Value);
+                Assert.NotEqual(stored[(leitor - 1) % 2], claims.FindFirst("template").Value);
+            }
 
         PlaceFingers(whorl: false);
         foreach (var leitor in new[] { 1, 2, 3 })
             Assert.Equal(new[] { "", "" }, await Task.WhenAll(compare(leitor)));
+
+        File.Delete(futronicFinger);
+        Assert.Equal(new[] { "", "" }, await Task.WhenAll(compare(2)));
     }
 
     [Fact]

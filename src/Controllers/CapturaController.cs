@@ -8,9 +8,11 @@ using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
 using System.Security.Claims;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using System.Web.Configuration;
 using System.Web.Http;
 using System.Web.Http.Cors;
 
@@ -108,6 +110,7 @@ namespace Captura.Api.Controllers
                 initInfo.VerifyImageQuality = Convert.ToUInt32(30);
                 initInfo.DefaultTimeout = Convert.ToUInt32(10000);
                 initInfo.SecurityLevel = (uint)NBioAPI.Type.FIR_SECURITY_LEVEL.BELOW_NORMAL;
+                oNBioAPI.SetInitInfo(0, initInfo);
             }
 
             // Create Index Search Object
@@ -139,6 +142,10 @@ namespace Captura.Api.Controllers
             {
                 throw new Exception("ERRO:... " + ex.Message);
             }
+            finally
+            {
+                oNBioAPI.CloseDevice(USER_ID);
+            }
         }
 
         private async Task<string> CapturarFutronic()
@@ -152,13 +159,26 @@ namespace Captura.Api.Controllers
 
             EventHandler somethingHappened = (source, args) =>
             {
-                fingerprintDevice.StopFingerDetection();
-                Bitmap fingerprintImage = fingerprintDevice.ReadFingerprint();
-                var base64String = BitmapToBase64(fingerprintImage);
-                tcs.SetResult(base64String);
+                try
+                {
+                    fingerprintDevice.StopFingerDetection();
+                    Bitmap fingerprintImage = fingerprintDevice.ReadFingerprint();
+                    var base64String = BitmapToBase64(fingerprintImage);
+                    fingerprintImage.Dispose();
+                    tcs.SetResult(base64String);
+                }
+                catch (Exception ex)
+                {
+                    tcs.SetException(ex);
+                }
             };
 
             fingerprintDevice.FingerDetected += somethingHappened;
+            if (await Task.WhenAny(tcs.Task, Task.Delay(10000)) != tcs.Task)
+            {
+                fingerprintDevice.StopFingerDetection();
+                return null;
+            }
             return await tcs.Task;
         }
 
@@ -176,10 +196,8 @@ namespace Captura.Api.Controllers
 
         public Bitmap Base64ToBitmap(string base64String)
         {
-            using (MemoryStream memoryStream = new MemoryStream(Convert.FromBase64String(base64String)))
-            {
-                return new Bitmap(memoryStream);
-            }
+            MemoryStream memoryStream = new MemoryStream(Convert.FromBase64String(base64String));
+            return new Bitmap(memoryStream);
         }
 
         [EnableCors("*", "*", "*")]
@@ -301,6 +319,7 @@ namespace Captura.Api.Controllers
 
             // Query Match
             oNBioAPI.VerifyMatch(hNewFIR, textFIR, out result, payload);
+            oNBioAPI.CloseDevice(USER_ID);
             if (result)
                 return true;
             else
@@ -330,14 +349,27 @@ namespace Captura.Api.Controllers
 
             EventHandler somethingHappened = (source, args) =>
             {
-                fingerprintDevice.StopFingerDetection();
-                Bitmap fingerprintImage = fingerprintDevice.ReadFingerprint();
-                var resul = ValidateFingerprintFutronic(fingerprintImage, allPersons);
+                try
+                {
+                    fingerprintDevice.StopFingerDetection();
+                    Bitmap fingerprintImage = fingerprintDevice.ReadFingerprint();
+                    var resul = ValidateFingerprintFutronic(fingerprintImage, allPersons);
+                    fingerprintImage.Dispose();
 
-                tcs.SetResult(resul);
+                    tcs.SetResult(resul);
+                }
+                catch (Exception ex)
+                {
+                    tcs.SetException(ex);
+                }
             };
 
             fingerprintDevice.FingerDetected += somethingHappened;
+            if (await Task.WhenAny(tcs.Task, Task.Delay(10000)) != tcs.Task)
+            {
+                fingerprintDevice.StopFingerDetection();
+                return false;
+            }
             return await tcs.Task;
         }
 
@@ -363,7 +395,7 @@ namespace Captura.Api.Controllers
         {
             try
             {
-                var secretKey = "JWT_SECRET_KEY_PLACEHOLDER_CHANGE_ME";
+                var secretKey = WebConfigurationManager.AppSettings["JwtSecretKey"];
                 var symmetricKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(Encoding.ASCII.GetBytes(secretKey));
                 var tokenHandler = new JwtSecurityTokenHandler();
 
@@ -372,7 +404,7 @@ namespace Captura.Api.Controllers
                     Subject = new ClaimsIdentity(new[]
                     {
                         new Claim("idFunc", idFuncionario.ToString()),
-                        new Claim("template", Digital)
+                        new Claim("template", Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(Digital))))
                     }),
                     Expires = DateTime.UtcNow.AddMinutes(5),
                     SigningCredentials = new Microsoft.IdentityModel.Tokens.SigningCredentials(symmetricKey, Microsoft.IdentityModel.Tokens.SecurityAlgorithms.HmacSha256Signature)
