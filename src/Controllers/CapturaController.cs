@@ -157,7 +157,7 @@ namespace Captura.Api.Controllers
 
             var tcs = new TaskCompletionSource<string>();
 
-            EventHandler somethingHappened = (source, args) =>
+            EventHandler onFingerDetected = (source, args) =>
             {
                 try
                 {
@@ -173,7 +173,7 @@ namespace Captura.Api.Controllers
                 }
             };
 
-            fingerprintDevice.FingerDetected += somethingHappened;
+            fingerprintDevice.FingerDetected += onFingerDetected;
             if (await Task.WhenAny(tcs.Task, Task.Delay(10000)) != tcs.Task)
             {
                 fingerprintDevice.StopFingerDetection();
@@ -206,14 +206,14 @@ namespace Captura.Api.Controllers
         public async Task<string> Enroll(int id)
         {
             if (id == 1)
-                return await Task.Run(() => { return EnrollNitigen(); });
+                return await Task.Run(() => { return EnrollNitgen(); });
             else if (id == 2)
                 return await EnrollFutronic();
             else
                 return "";
         }
 
-        private string EnrollNitigen()
+        private string EnrollNitgen()
         {
             string resul = "";
             NBioAPI oNBioAPI = new NBioAPI();
@@ -347,7 +347,7 @@ namespace Captura.Api.Controllers
 
             var tcs = new TaskCompletionSource<bool>();
 
-            EventHandler somethingHappened = (source, args) =>
+            EventHandler onFingerDetected = (source, args) =>
             {
                 try
                 {
@@ -364,7 +364,7 @@ namespace Captura.Api.Controllers
                 }
             };
 
-            fingerprintDevice.FingerDetected += somethingHappened;
+            fingerprintDevice.FingerDetected += onFingerDetected;
             if (await Task.WhenAny(tcs.Task, Task.Delay(10000)) != tcs.Task)
             {
                 fingerprintDevice.StopFingerDetection();
