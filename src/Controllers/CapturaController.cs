@@ -30,7 +30,7 @@ namespace Captura.Api.Controllers
             var checkNitgen = await Task.Run(() => { return CheckNitgen(); });
             var checkFutronic = await Task.Run(() => { return CheckFutronic(); });
 
-            var resultado = $"Nitgen={checkNitgen.ToString()};Futronic={checkFutronic.ToString()}";
+            var resultado = $"Nitgen={checkNitgen};Futronic={checkFutronic}";
 
             return resultado;
         }
@@ -43,7 +43,7 @@ namespace Captura.Api.Controllers
             var checkNitgen = await Task.Run(() => { return CheckNitgen(); });
             var checkFutronic = await Task.Run(() => { return CheckFutronic(); });
 
-            var resultado = $"Nitgen={checkNitgen.ToString()};Futronic={checkFutronic.ToString()}";
+            var resultado = $"Nitgen={checkNitgen};Futronic={checkFutronic}";
 
             return resultado;
         }
@@ -52,14 +52,13 @@ namespace Captura.Api.Controllers
         {
             try
             {
-                NBioAPI m_NBioAPI;
-                m_NBioAPI = new NBioAPI();
+                NBioAPI oNBioAPI = new NBioAPI();
 
                 const ushort USER_ID = 255;
 
-                m_NBioAPI.OpenDevice(USER_ID);
-                short OpenedDeviceID = m_NBioAPI.GetOpenedDeviceID();
-                m_NBioAPI.CloseDevice(USER_ID);
+                oNBioAPI.OpenDevice(USER_ID);
+                short OpenedDeviceID = oNBioAPI.GetOpenedDeviceID();
+                oNBioAPI.CloseDevice(USER_ID);
 
                 return OpenedDeviceID != (int)NBioAPI.Type.DEVICE_ID.NONE;
             }
@@ -106,9 +105,9 @@ namespace Captura.Api.Controllers
             var retGetInitInfo = oNBioAPI.GetInitInfo(out NBioAPI.Type.INIT_INFO_0 initInfo);
             if (retGetInitInfo == (uint)NBioAPI.Error.NONE)
             {
-                initInfo.EnrollImageQuality = Convert.ToUInt32(50);
-                initInfo.VerifyImageQuality = Convert.ToUInt32(30);
-                initInfo.DefaultTimeout = Convert.ToUInt32(10000);
+                initInfo.EnrollImageQuality = 50;
+                initInfo.VerifyImageQuality = 30;
+                initInfo.DefaultTimeout = 10000;
                 initInfo.SecurityLevel = (uint)NBioAPI.Type.FIR_SECURITY_LEVEL.BELOW_NORMAL;
                 oNBioAPI.SetInitInfo(0, initInfo);
             }
@@ -121,8 +120,7 @@ namespace Captura.Api.Controllers
             oNBioAPI.OpenDevice(USER_ID);
             NBioAPI.Type.HFIR hNewFIR;
 
-            var ret = oNBioAPI.Capture(out hNewFIR);
-            string textFIR = null;
+            oNBioAPI.Capture(out hNewFIR);
 
             try
             {
@@ -130,9 +128,7 @@ namespace Captura.Api.Controllers
                 {
                     NBioAPI.Type.FIR_TEXTENCODE textFIRObject;
                     oNBioAPI.GetTextFIRFromHandle(hNewFIR, out textFIRObject, true);
-                    textFIR = textFIRObject.TextFIR;
-
-                    return textFIR;
+                    return textFIRObject.TextFIR;
                 }
                 else
                     return null;
@@ -242,10 +238,8 @@ namespace Captura.Api.Controllers
 
                 if (textFIRObject.TextFIR != null)
                 {
-                    var strTextFIR = textFIRObject.TextFIR.ToString();
-
                     oNBioAPI.CloseDevice(USER_ID);
-                    resul = strTextFIR;
+                    resul = textFIRObject.TextFIR;
                 }
             }
 
@@ -308,7 +302,7 @@ namespace Captura.Api.Controllers
             const ushort USER_ID = 255;
             bool result;
 
-            NBioAPI.Type.HFIR hNewFIR = new NBioAPI.Type.HFIR();
+            NBioAPI.Type.HFIR hNewFIR;
             NBioAPI.Type.FIR_TEXTENCODE textFIR = new NBioAPI.Type.FIR_TEXTENCODE();
             NBioAPI.Type.FIR_PAYLOAD payload = new NBioAPI.Type.FIR_PAYLOAD();
 
@@ -320,10 +314,7 @@ namespace Captura.Api.Controllers
             // Query Match
             oNBioAPI.VerifyMatch(hNewFIR, textFIR, out result, payload);
             oNBioAPI.CloseDevice(USER_ID);
-            if (result)
-                return true;
-            else
-                return false;
+            return result;
         }
 
         private async Task<bool> CompararDigitalFutronic(string Digital, int idFuncionario)
@@ -385,10 +376,7 @@ namespace Captura.Api.Controllers
 
             var candidates = Afis.Identify(probe, allPersons);
 
-            if (candidates.ToArray().Any())
-                return true;
-            else
-                return false;
+            return candidates.Any();
         }
 
         private string GerarTokenJWT(string Digital, int idFuncionario)
