@@ -1,3 +1,4 @@
+using Microsoft.IdentityModel.Tokens;
 using NITGEN.SDK.NBioBSP;
 using SourceAFIS.Simple;
 using System;
@@ -384,10 +385,10 @@ namespace Captura.Api.Controllers
             try
             {
                 var secretKey = WebConfigurationManager.AppSettings["JwtSecretKey"];
-                var symmetricKey = new Microsoft.IdentityModel.Tokens.SymmetricSecurityKey(Encoding.ASCII.GetBytes(secretKey));
+                var symmetricKey = new SymmetricSecurityKey(Encoding.ASCII.GetBytes(secretKey));
                 var tokenHandler = new JwtSecurityTokenHandler();
 
-                var tokenDescriptor = new Microsoft.IdentityModel.Tokens.SecurityTokenDescriptor
+                var tokenDescriptor = new SecurityTokenDescriptor
                 {
                     Subject = new ClaimsIdentity(new[]
                     {
@@ -395,7 +396,7 @@ namespace Captura.Api.Controllers
                         new Claim("template", Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.ASCII.GetBytes(Digital))))
                     }),
                     Expires = DateTime.UtcNow.AddMinutes(5),
-                    SigningCredentials = new Microsoft.IdentityModel.Tokens.SigningCredentials(symmetricKey, Microsoft.IdentityModel.Tokens.SecurityAlgorithms.HmacSha256Signature)
+                    SigningCredentials = new SigningCredentials(symmetricKey, SecurityAlgorithms.HmacSha256Signature)
                 };
                 var token = tokenHandler.CreateToken(tokenDescriptor);
 
